@@ -1,0 +1,21 @@
+namespace Ponto.Kiosk.Fingerprint;
+
+/// <summary>
+/// Fabrica o leitor conforme o KioskSettings: Simulated ou Vendor; qualquer outro
+/// valor falha na hora.
+/// </summary>
+public static class FingerprintReaderFactory
+{
+    /// <summary>
+    /// Matching ignores case, so "Simulated", "SIMULATED" and "simulated" all select the same
+    /// reader.
+    /// </summary>
+    public static IFingerprintReader Create(KioskSettings s) =>
+        s.FingerprintProvider.ToLowerInvariant() switch
+        {
+            "simulated" => new SimulatedFingerprintReader(),
+            "vendor"    => new VendorSdkFingerprintReader(s.FutronicFarn),
+            _           => throw new InvalidOperationException(
+                "FingerprintProvider inválido: '" + s.FingerprintProvider + "'. Use Simulated ou Vendor.")
+        };
+}
