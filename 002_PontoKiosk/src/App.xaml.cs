@@ -43,19 +43,24 @@ public partial class App : System.Windows.Application
             ex.Handled = true;
         };
 
+        // Until the attendance window opens, a dialog may be the only window, and closing it must
+        // not end the app; the shutdown mode changes once the attendance window is the main one.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         AppHost.Settings = KioskSettings.Load();
-        AppHost.Store    = new LocalStore();
-        AppHost.Api      = new ApiClient(AppHost.Settings.ServerUrl);
-        AppHost.Sync     = new SyncService(AppHost.Api, AppHost.Store, AppHost.Settings);
-        AppHost.Camera   = new CameraService(AppHost.Settings.CameraIndex);
-        AppHost.Reader   = FingerprintReaderFactory.Create(AppHost.Settings.FingerprintProvider,
-                                AppHost.Settings.ServerUrl, AppHost.Settings.FutronicFarn);
-        AppHost.Identifier = new FingerprintIdentifier(AppHost.Reader, AppHost.Store);
-
-        // The configured device id is written only while no device token is stored, so changing
-        // the config after activation does not replace it.
-        if (await AppHost.Store.GetSettingAsync(LocalStore.KeyDeviceToken) is null)
-            await AppHost.Store.SetSettingAsync(LocalStore.KeyDeviceId, AppHost.Settings.DeviceId);
+        AppHost.Api      = new ApiClient(AppHost.Settings);
+        // The store belongs to a company, so a first run without one is activated before it opens.
+        if (AppHost.Api.CompanyId is null && new ActivationWindow().ShowDialog() != true)
+        {
+            Shutdown();
+            return;
+        }
+        AppHost.Store    = new LocalStore(AppHost.Api.CompanyId!.Value);
+        AppHost.Sync     = new SyncService(AppHost.Store, AppHost.Api, AppHost.Settings);
+        AppHost.Camera   = new CameraService();
+        AppHost.Reader   = FingerprintReaderFactory.Create(AppHost.Settings);
+        AppHost.Identifier = new FingerprintIdentifier();
+        // Stored templates identify fingers before the first sync finishes.
+        AppHost.Identifier.Reload();
 
         // Without a reachable server the kiosk shows a dialog and exits before sync or the
         // attendance window starts.
@@ -67,8 +72,9 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        AppHost.Sync.Start(AppHost.AppCts.Token);
-        new AttendanceWindow().Show();
+        MainWindow = new MainWindow();
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        MainWindow.Show();
     }
 
     protected override void OnExit(System.Windows.ExitEventArgs e)

@@ -82,6 +82,7 @@ public partial class MainWindow : Window
                     : $"{person}\n{EntryTypeName(response.Type)} confirmado às {time}";
             ShowStatus(text, response is { Rejected: false });
         };
+        sync.TemplatesChanged += AppHost.Identifier.Reload;
         sync.FingerprintEnrollmentReceived += request => Dispatcher.InvokeAsync(
             () => ReceiveFingerprintEnrollment(request));
         sync.KioskBlocked += () => Dispatcher.InvokeAsync(() => HandleKioskBlockedAsync());
@@ -479,10 +480,10 @@ public partial class MainWindow : Window
 
     private static string EntryTypeName(EntryType type) => type switch
     {
-        EntryType.ToBreak => "Saída para intervalo",
-        EntryType.FromBreak => "Retorno do intervalo",
-        EntryType.Exit => "Saída",
-        EntryType.Entry => "Entrada",
+        EntryType.SaidaIntervalo => "Saída para intervalo",
+        EntryType.RetornoIntervalo => "Retorno do intervalo",
+        EntryType.Saida => "Saída",
+        EntryType.Entrada => "Entrada",
         _ => "Batida"
     };
 

@@ -64,6 +64,9 @@ public sealed class LocalStore
                 photo_encrypted INTEGER NOT NULL DEFAULT 0);
             """;
         command.ExecuteNonQuery();
+        // Deferred sends sit in a table of their own, so databases of older versions need no new column.
+        command.CommandText = "CREATE TABLE IF NOT EXISTS retry(client_id TEXT PRIMARY KEY, due_utc TEXT NOT NULL)";
+        command.ExecuteNonQuery();
         // Tables created by older versions lack columns that CREATE TABLE IF NOT EXISTS will not
         // add, so they are added here before any query names them.
         EnsureTemplateColumns(connection);
@@ -254,6 +257,39 @@ public sealed class LocalStore
             }
 
             return list;
+        }
+    }
+
+    /// <summary>Unsynced entries, oldest first, leaving out those deferred past nowUtc.</summary>
+    public List<PendingEntry> GetPending(DateTime nowUtc)
+    {
+        lock (_lock)
+        {
+            var deferred = new HashSet<Guid>();
+            using (var c = Open())
+            using (var cmd = c.CreateCommand())
+            {
+                cmd.CommandText = "SELECT client_id FROM retry WHERE due_utc > $now";
+                cmd.Parameters.AddWithValue("$now", nowUtc.ToString("o"));
+                using var r = cmd.ExecuteReader();
+                while (r.Read()) deferred.Add(Guid.Parse(r.GetString(0)));
+            }
+
+            return GetUnsynced(int.MaxValue).Where(e => !deferred.Contains(e.ClientId)).ToList();
+        }
+    }
+
+    /// <summary>Defers an entry's next send until dueUtc.</summary>
+    public void MarkRetryable(Guid clientId, DateTime dueUtc)
+    {
+        lock (_lock)
+        {
+            using var c = Open();
+            using var cmd = c.CreateCommand();
+            cmd.CommandText = "INSERT OR REPLACE INTO retry(client_id,due_utc) VALUES($c,$d)";
+            cmd.Parameters.AddWithValue("$c", clientId.ToString());
+            cmd.Parameters.AddWithValue("$d", dueUtc.ToString("o"));
+            cmd.ExecuteNonQuery();
         }
     }
 

@@ -37,7 +37,7 @@ public sealed class SyncService
 
     public event Action<string, bool>? StatusChanged;
     public event Action? TemplatesChanged;
-    public event Action<PendingEntry, DeviceEntryResponse>? EntryProcessed;
+    public event Action<PendingEntry, DeviceEntryResponse?>? EntryProcessed;
     public event Action<FingerprintEnrollmentClaimDto>? FingerprintEnrollmentReceived;
     public event Action? KioskBlocked;
 
@@ -74,6 +74,18 @@ public sealed class SyncService
         Trigger();
     }
 
+    /// <summary>
+    /// The ping answering with any status counts as reachable, since a refused token is a block the
+    /// sync loop handles; no answer or a timeout does not.
+    /// </summary>
+    public async Task<bool> IsServerReachableAsync()
+    {
+        try { await _api.ValidateKioskAsync(); return true; }
+        catch (HttpRequestException ex) when (ex.StatusCode is not null) { return true; }
+        catch (HttpRequestException) { return false; }
+        catch (TaskCanceledException) { return false; }
+    }
+
     public async Task RunAsync(CancellationToken ct)
     {
         // The enrollment poller runs in parallel on its own 5s cadence, independent of the sync
@@ -92,18 +104,19 @@ public sealed class SyncService
                     if (ct.IsCancellationRequested) break;
                     try
                     {
-                        var resp = await _api.SubmitEntryAsync(p, ct);
+                        var resp = await _api.PostEntryAsync(new DeviceEntryRequest(p.ClientId, p.EmployeeId,
+                            p.TimestampUtc, p.Photo is null ? "" : Convert.ToBase64String(p.Photo), _s.DeviceId), ct);
                         _store.MarkSynced(p.ClientId);
                         EntryProcessed?.Invoke(p, resp);
                         sent++;
                     }
-                    catch (ApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Conflict)
+                    catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Conflict)
                     {
                         // A 409 means the server already has this ClientId, so the entry counts as
                         // delivered and leaves the queue.
                         _store.MarkSynced(p.ClientId);   // duplicidade = ok
                     }
-                    catch (ApiException ex) when
+                    catch (HttpRequestException ex) when
                         (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized ||
                          ex.StatusCode == System.Net.HttpStatusCode.Forbidden)
                     {
@@ -162,8 +175,8 @@ public sealed class SyncService
             if (_enrollmentInProgress) continue;
 
             FingerprintEnrollmentClaimDto? claim;
-            try { claim = await _api.ClaimFingerprintEnrollmentAsync(ct); }
-            catch (ApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            try { claim = await _api.GetPendingFingerprintEnrollmentAsync(_s.DeviceId, ct); }
+            catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             { NotifyBlocked(); continue; }
             catch (OperationCanceledException) { break; }
             catch (Exception)
