@@ -1,4 +1,3 @@
-using System.Text;
 using Ponto.Kiosk;
 using Ponto.Kiosk.Fingerprint;
 using Ponto.Kiosk.Services;
@@ -13,7 +12,7 @@ public class KioskTests
 {
     private static TemplateDto Template(Guid employeeId, string name, string simulatedCode) => new(
         employeeId, name, "M-1", "Operador", "08:00", "17:00", 60,
-        Convert.ToBase64String(Encoding.UTF8.GetBytes("SIM:" + simulatedCode)));
+        Convert.ToBase64String(KioskHarness.Touch(simulatedCode)));
 
     [Fact]
     public void Settings_load_from_the_shipped_appsettings()
