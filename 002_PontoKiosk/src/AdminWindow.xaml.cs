@@ -64,8 +64,9 @@ public partial class AdminWindow : Window
 
     private async void Refresh_Click(object sender, RoutedEventArgs e) => await LoadEmployeesAsync();
 
+    // Refresh is disabled only while an enrollment runs, so a new selection then keeps Enroll off.
     private void EmpList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
-        => EnrollBtn.IsEnabled = EmpList.SelectedItem is EmployeeDto;
+        => EnrollBtn.IsEnabled = RefreshBtn.IsEnabled && EmpList.SelectedItem is EmployeeDto;
 
     private async void Enroll_Click(object sender, RoutedEventArgs e)
     {

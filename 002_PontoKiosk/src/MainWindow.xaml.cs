@@ -127,8 +127,9 @@ public partial class MainWindow : Window
         AppHost.Identifier.Reload();
         AppHost.Sync = new SyncService(AppHost.Store, AppHost.Api, AppHost.Settings);
         // A block can arrive while a dialog or enrollment held the modal flag; it is cleared here
-        // so StartScan is not refused.
+        // so StartScan is not refused, and a request deferred for the old binding is dropped.
         _modalOperationActive = false;
+        _deferredFingerprintEnrollment = null;
         ConfigureSync();
         _activationInProgress = false;
         StartScan();
@@ -142,7 +143,8 @@ public partial class MainWindow : Window
 
     private void StartScan()
     {
-        if (_modalOperationActive) return;
+        // A scan already running (restarted by a reactivation while a dialog was open) is kept.
+        if (_modalOperationActive || _scanCts is not null) return;
         _scanCts = new CancellationTokenSource();
         _scanTask = ScanLoopAsync(_scanCts.Token);
     }
@@ -536,7 +538,7 @@ public partial class MainWindow : Window
         if (_deferredFingerprintEnrollment is { } request)
         {
             _deferredFingerprintEnrollment = null;
-            _ = ProcessFingerprintEnrollmentAsync(request);
+            _fingerprintEnrollmentTask = ProcessFingerprintEnrollmentAsync(request);
             return;
         }
         _modalOperationActive = false;

@@ -31,9 +31,11 @@ internal sealed class KioskHarness : IAsyncDisposable
 
     public WebApplication Server { get; }
 
-    public static async Task<KioskHarness> StartAsync()
+    /// <summary>The stub started, after <paramref name="configure"/> adds what a test needs of it.</summary>
+    public static async Task<KioskHarness> StartAsync(Action<WebApplication>? configure = null)
     {
         var server = ServerApp.Create("http://127.0.0.1:0");
+        configure?.Invoke(server);
         await server.StartAsync();
         // Each test starts with no saved credentials and an empty database for the seeded company.
         KioskCredentialStore.ClearToken();

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Threading.Channels;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Ponto.Kiosk;
 using Ponto.Kiosk.Services;
 using Ponto.Shared;
@@ -75,6 +77,27 @@ public class ServerJobTests
         AppHost.Sync.Trigger();
         Assert.Null(await kiosk.NextResponseAsync());
         Assert.Equal(0, AppHost.Store.PendingCount());
+    }
+
+    [Fact]
+    public async Task Punch_the_server_refuses_is_deferred_and_later_ones_still_sync()
+    {
+        // The server answers the first punch it gets with a validation error (422).
+        var refused = 0;
+        await using var kiosk = await StartAsync(server => server.Use(async (http, next) =>
+        {
+            if (http.Request.Path == "/api/device/time-entries" && Interlocked.Exchange(ref refused, 1) == 0)
+                http.Response.StatusCode = StatusCodes.Status422UnprocessableEntity;
+            else await next(http);
+        }));
+        await kiosk.ActivateAsync();
+        AppHost.Store.AddPending(new PendingEntry(Guid.NewGuid(), Bruno, "Bruno Lima", DateTime.UtcNow.AddMinutes(-2), null));
+        AppHost.Store.AddPending(new PendingEntry(Guid.NewGuid(), Ana, "Ana Souza", DateTime.UtcNow.AddMinutes(-1), null));
+        _ = kiosk.RunSync();
+
+        Assert.Equal("Ana Souza", (await kiosk.NextResponseAsync())!.EmployeeName);
+        Assert.Equal(1, AppHost.Store.PendingCount());
+        Assert.Empty(AppHost.Store.GetPending(DateTime.UtcNow));
     }
 
     [Fact]

@@ -11,6 +11,7 @@ public sealed class CameraService : IDisposable
     private readonly object _lock = new();
     private Mat? _last;
     private CancellationTokenSource? _cts;
+    private Task? _loop;
     public event Action<BitmapSource>? FrameReady;
     /// <summary>Populated when opening the camera device threw an exception.</summary>
     public string? StartupError { get; private set; }
@@ -36,7 +37,7 @@ public sealed class CameraService : IDisposable
             var ct = _cts.Token;
             // Frames are read on a background thread; FrameReady is raised off the UI thread, so
             // handlers must marshal themselves.
-            _ = Task.Run(() =>
+            _loop = Task.Run(() =>
             {
                 using var frame = new Mat();
                 while (!ct.IsCancellationRequested)
@@ -88,9 +89,10 @@ public sealed class CameraService : IDisposable
 
     public void Dispose()
     {
-        // Cancelling stops the loop only at its next check; Dispose then frees _last under the
-        // lock so no capture reads it mid-release.
+        // Cancelling stops the loop only at its next check, so it is waited for before the device
+        // is freed; Dispose then frees _last under the lock so no capture reads it mid-release.
         _cts?.Cancel();
+        try { _loop?.Wait(); } catch (AggregateException) { }
         _cap?.Dispose();
         lock (_lock) { _last?.Dispose(); _last = null; }
     }

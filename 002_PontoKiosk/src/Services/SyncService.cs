@@ -125,13 +125,13 @@ public sealed class SyncService
                         // same way.
                         break;
                     }
-                    catch (HttpRequestException)
+                    catch (HttpRequestException ex)
                     {
-                        // Network failure: defer this entry one sync interval and stop the batch,
-                        // since the rest would fail too.
+                        // Defer this entry one sync interval. A network failure stops the batch,
+                        // since the rest would fail too; a refusal of this entry alone does not.
                         _store.MarkRetryable(
                             p.ClientId, DateTime.UtcNow.AddSeconds(_s.SyncIntervalSeconds));
-                        break;
+                        if (ex.StatusCode is null) break;
                     }
                 }
                 if (sent > 0) StatusChanged?.Invoke($"{sent} ponto(s) sincronizado(s).", true);
@@ -140,10 +140,11 @@ public sealed class SyncService
                 if (!_enrollmentInProgress &&
                     (_forceTemplates || DateTime.UtcNow - _lastTemplates > TimeSpan.FromMinutes(3)))
                 {
-                    // A template download failure skips the flag reset, so the refresh is retried
-                    // on the next cycle.
-                    _store.ReplaceTemplates(await _api.GetTemplatesAsync(ct));
+                    // The flag is reset before the download, so a refresh asked for during it is
+                    // kept; a failure sets it again, so the refresh is retried on the next cycle.
                     _forceTemplates = false;
+                    try { _store.ReplaceTemplates(await _api.GetTemplatesAsync(ct)); }
+                    catch (Exception) { _forceTemplates = true; throw; }
                     _lastTemplates = DateTime.UtcNow;
                     TemplatesChanged?.Invoke();
                 }
@@ -176,7 +177,8 @@ public sealed class SyncService
 
             FingerprintEnrollmentClaimDto? claim;
             try { claim = await _api.GetPendingFingerprintEnrollmentAsync(_s.DeviceId, ct); }
-            catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            catch (HttpRequestException ex) when (ex.StatusCode is System.Net.HttpStatusCode.Unauthorized
+                                                       or System.Net.HttpStatusCode.Forbidden)
             { NotifyBlocked(); continue; }
             catch (OperationCanceledException) { break; }
             catch (Exception)
