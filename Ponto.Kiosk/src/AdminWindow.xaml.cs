@@ -150,8 +150,6 @@ public partial class AdminWindow : Window
                 // anything is sent, so nothing from this session reaches the server.
                 if (!captured)
                     throw new InvalidOperationException($"Não foi possível fazer a captura {captureNumber} de {CapturesPerFinger} do {Dedos[finger]} após três tentativas. As digitais anteriores foram preservadas. {lastError}");
-
-                lastError = null;
             }
 
             // The server receives the three templates in a single batch call, only once every

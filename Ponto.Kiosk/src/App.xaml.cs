@@ -1,6 +1,4 @@
-using System.Net.Http;
 using System.Windows;
-using System.Windows.Threading;
 using Ponto.Kiosk.Fingerprint;
 using Ponto.Kiosk.Services;
 

@@ -1,5 +1,3 @@
-using Ponto.Shared;
-
 namespace Ponto.Shared;
 
 public record TemplateDto(
