@@ -100,8 +100,7 @@ public sealed class VendorSdkFingerprintReader:IFingerprintReader
             {
                 Marshal.Copy(nativeProbe,0,nativeProbePtr,nativeProbe.Length);
                 var probeData=new NativeData{Size=(uint)nativeProbe.Length,Data=nativeProbePtr};
-                var setBaseResult=NativeMethods.SetBaseTemplate(ref probeData);
-                CheckSdkResult(setBaseResult,"Definir o template-base para identificação");
+                CheckSdkResult(NativeMethods.SetBaseTemplate(ref probeData),"Definir o template-base para identificação");
 
                 var recordSize=Marshal.SizeOf<NativeIdentifyRecord>();
                 var matchedSize=Marshal.SizeOf<NativeMatchedRecord>();
@@ -190,8 +189,7 @@ public sealed class VendorSdkFingerprintReader:IFingerprintReader
             try
             {
                 ConfigureCapture();
-                var getMaxSizeResult=NativeMethods.GetParam(6,out var maxSize);
-                CheckSdkResult(getMaxSizeResult,"Consultar o tamanho máximo do template");
+                CheckSdkResult(NativeMethods.GetParam(6,out var maxSize),"Consultar o tamanho máximo do template");
                 // The buffer size comes from the SDK and is capped at MaxTemplateSizeBytes before
                 // any allocation.
                 if(maxSize<=0 || maxSize>MaxTemplateSizeBytes)
@@ -233,8 +231,7 @@ public sealed class VendorSdkFingerprintReader:IFingerprintReader
             WithInitializedSdk(()=>
             {
                 SetSdkParameter(4,FrameSourceFutronicUsb);
-                var imageSizeResult=NativeMethods.GetParam(3,out var imageSize);
-                CheckSdkResult(imageSizeResult,"Verificar a comunicação com o leitor Futronic");
+                CheckSdkResult(NativeMethods.GetParam(3,out var imageSize),"Verificar a comunicação com o leitor Futronic");
                 if(imageSize<=0) throw new InvalidOperationException("O SDK Futronic retornou um tamanho de imagem inválido.");
                 return true;
             });
@@ -247,8 +244,7 @@ public sealed class VendorSdkFingerprintReader:IFingerprintReader
     {
         SetSdkParameter(4,FrameSourceFutronicUsb);
         var ptr=Marshal.GetFunctionPointerForDelegate(SdkProgressCallback);
-        var callbackResult=NativeMethods.SetParam(5,ptr);
-        CheckSdkResult(callbackResult,"Configurar o callback do leitor");
+        CheckSdkResult(NativeMethods.SetParam(5,ptr),"Configurar o callback do leitor");
         SetSdkParameter(13,_farn);
         SetSdkParameter(9,1);
         SetSdkParameter(11,1);
@@ -362,8 +358,7 @@ public sealed class VendorSdkFingerprintReader:IFingerprintReader
     {
         // The value is passed as a pointer-sized integer, which the SDK reads as a plain number
         // rather than an address.
-        var result=NativeMethods.SetParam((uint)parameter,new IntPtr(value));
-        CheckSdkResult(result,$"Configurar o parâmetro {parameter} do SDK");
+        CheckSdkResult(NativeMethods.SetParam((uint)parameter,new IntPtr(value)),$"Configurar o parâmetro {parameter} do SDK");
     }
 
     private static void CheckSdkResult(int result,string operation)
