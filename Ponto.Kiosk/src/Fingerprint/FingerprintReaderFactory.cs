@@ -10,12 +10,12 @@ public static class FingerprintReaderFactory
     /// Matching ignores case, so "Simulated", "SIMULATED" and "simulated" all select the same
     /// reader.
     /// </summary>
-    public static IFingerprintReader Create(KioskSettings s) =>
-        s.FingerprintProvider.ToLowerInvariant() switch
+    public static IFingerprintReader Create(KioskSettings settings) =>
+        settings.FingerprintProvider.ToLowerInvariant() switch
         {
             "simulated" => new SimulatedFingerprintReader(),
-            "vendor"    => new VendorSdkFingerprintReader(s.FutronicFarn),
+            "vendor"    => new VendorSdkFingerprintReader(settings.FutronicFarn),
             _           => throw new InvalidOperationException(
-                "FingerprintProvider inválido: '" + s.FingerprintProvider + "'. Use Simulated ou Vendor.")
+                "FingerprintProvider inválido: '" + settings.FingerprintProvider + "'. Use Simulated ou Vendor.")
         };
 }

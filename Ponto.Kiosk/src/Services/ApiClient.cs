@@ -15,13 +15,13 @@ public sealed class ApiClient
     private readonly HttpClient _http;
     private string? _token;
 
-    public ApiClient(KioskSettings s)
+    public ApiClient(KioskSettings settings)
     {
         // The trailing slash keeps relative paths like "api/device/ping" appended to any path
         // already in ServerUrl instead of replacing its last segment.
         _http = new HttpClient
         {
-            BaseAddress = new Uri(s.ServerUrl.TrimEnd('/') + "/"),
+            BaseAddress = new Uri(settings.ServerUrl.TrimEnd('/') + "/"),
             Timeout = TimeSpan.FromSeconds(15)
         };
         // A saved token without a saved company id is discarded, so the kiosk starts

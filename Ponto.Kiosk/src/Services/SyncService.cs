@@ -25,7 +25,7 @@ public sealed class SyncService
 {
     private readonly LocalStore _store;
     private readonly ApiClient _api;
-    private readonly KioskSettings _s;
+    private readonly KioskSettings _settings;
     /// <summary>
     /// Max count 1 coalesces many Trigger calls into a single wake-up; extra releases are dropped.
     /// </summary>
@@ -49,8 +49,8 @@ public sealed class SyncService
     /// </summary>
     private int _blocked;
 
-    public SyncService(LocalStore store, ApiClient api, KioskSettings s)
-    { _store = store; _api = api; _s = s; }
+    public SyncService(LocalStore store, ApiClient api, KioskSettings settings)
+    { _store = store; _api = api; _settings = settings; }
 
     /// <summary>Chamada pela UI após gravar uma entrada: acorda o ciclo de envio.</summary>
     public void Trigger()
@@ -105,7 +105,7 @@ public sealed class SyncService
                     try
                     {
                         var resp = await _api.PostEntryAsync(new DeviceEntryRequest(p.ClientId, p.EmployeeId,
-                            p.TimestampUtc, p.Photo is null ? "" : Convert.ToBase64String(p.Photo), _s.DeviceId), ct);
+                            p.TimestampUtc, p.Photo is null ? "" : Convert.ToBase64String(p.Photo), _settings.DeviceId), ct);
                         _store.MarkSynced(p.ClientId);
                         EntryProcessed?.Invoke(p, resp);
                         sent++;
@@ -130,7 +130,7 @@ public sealed class SyncService
                         // Defer this entry one sync interval. A network failure stops the batch,
                         // since the rest would fail too; a refusal of this entry alone does not.
                         _store.MarkRetryable(
-                            p.ClientId, DateTime.UtcNow.AddSeconds(_s.SyncIntervalSeconds));
+                            p.ClientId, DateTime.UtcNow.AddSeconds(_settings.SyncIntervalSeconds));
                         if (ex.StatusCode is null) break;
                     }
                 }
@@ -156,7 +156,7 @@ public sealed class SyncService
             }
 
             // Waits for a Trigger or the sync interval, whichever comes first.
-            try { await _wake.WaitAsync(TimeSpan.FromSeconds(_s.SyncIntervalSeconds), ct); }
+            try { await _wake.WaitAsync(TimeSpan.FromSeconds(_settings.SyncIntervalSeconds), ct); }
             catch (OperationCanceledException) { break; }
         }
     }
@@ -176,7 +176,7 @@ public sealed class SyncService
             if (_enrollmentInProgress) continue;
 
             FingerprintEnrollmentClaimDto? claim;
-            try { claim = await _api.GetPendingFingerprintEnrollmentAsync(_s.DeviceId, ct); }
+            try { claim = await _api.GetPendingFingerprintEnrollmentAsync(_settings.DeviceId, ct); }
             catch (HttpRequestException ex) when (ex.StatusCode is System.Net.HttpStatusCode.Unauthorized
                                                        or System.Net.HttpStatusCode.Forbidden)
             { NotifyBlocked(); continue; }
