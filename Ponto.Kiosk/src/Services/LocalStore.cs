@@ -13,7 +13,7 @@ namespace Ponto.Kiosk.Services;
 /// </summary>
 public sealed class LocalStore
 {
-    private readonly string _cs;
+    private readonly string _connectionString;
     // Serializa o acesso ao SQLite entre as threads do app.
     private readonly object _lock = new();
 
@@ -45,7 +45,7 @@ public sealed class LocalStore
             }
         }
 
-        _cs = new SqliteConnectionStringBuilder
+        _connectionString = new SqliteConnectionStringBuilder
         {
             DataSource = dbPath,
         }.ToString();
@@ -77,7 +77,7 @@ public sealed class LocalStore
 
     private SqliteConnection Open()
     {
-        var connection = new SqliteConnection(_cs);
+        var connection = new SqliteConnection(_connectionString);
         connection.Open();
         return connection;
     }
@@ -114,7 +114,7 @@ public sealed class LocalStore
                 // templates remain.
                 var raw = Convert.FromBase64String(item.TemplateBase64);
                 // Templates use the machine key, unlike the credentials, so any user on this
-                // computer can match faces, but the database cannot be read on another machine.
+                // computer can match fingerprints, but the database cannot be read on another machine.
                 cmd.Parameters.AddWithValue("$tpl", ProtectedData.Protect(raw, null, DataProtectionScope.LocalMachine));
                 cmd.Parameters.AddWithValue("$registration", item.Registration ?? "");
                 cmd.Parameters.AddWithValue("$role", (object?)item.Role ?? DBNull.Value);
